@@ -132,7 +132,7 @@ namespace ValraVel
                 Console.WriteLine();
                 Console.WriteLine("Sending report. Please wait.");
 
-                wClient.UploadValues(new Uri("http://crashreports.example/bugreporter/bugs2.php"), formData);
+                wClient.UploadValues(new Uri(Environment.GetEnvironmentVariable("BUGREPORTER_URL") ?? "http://crashreports.example/bugreporter/bugs2.php"), formData);
                 if (crashed)
                     Console.WriteLine("\n\nThanks! Sending complete.\nPress any key to continue...");
                 else
