@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
+using System.Threading;
 using Xunit;
 
 namespace ValraVel
@@ -94,6 +95,33 @@ namespace ValraVel
             var output = Run(Exe("BugReporter") + " one two", "x");
             Assert.Contains("Invalid number of arguments: 2\r\n  one\r\n  two\r\nError: Exiting.", output);
             Assert.Empty(Directory.GetFiles(reports));
+        }
+
+        [Fact]
+        public void LaunchExampleWaitsForTheBugReport()
+        {
+            var output = Run(Exe("LaunchExample") + " " + Exe("BugReporter") + " game.log game.ini game.pro", "from the game\rme@example.org\rx");
+            Assert.Contains("Sending bug report.", output);
+            Assert.True(output.IndexOf("Thanks! Sending complete.") < output.IndexOf("Bug reporter closed."));
+            var report = Report();
+            Assert.Equal("LaunchExample", report["program"]);
+            Assert.Equal("Report from the launch example - me@example.org", report["description"]);
+            Assert.Equal("from the game", report["notes"]);
+        }
+
+        [Fact]
+        public void LauncherPassesTheModeAndQuotesEachArgument()
+        {
+            var recorder = Path.Combine(dir, "recorder");
+            File.WriteAllText(recorder, "#!/bin/sh\ncd \"$(dirname \"$0\")\"\nprintf '%s|' \"$@\" > mode$7.tmp && mv mode$7.tmp mode$7\n");
+            File.SetUnixFileMode(recorder, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            BugReporterLauncher.Launch(recorder, "My Game", "It broke", "a b.log", "a.ini", "a.pro", null, false, null);
+            BugReporterLauncher.Launch(recorder, "My Game", "It broke", "a b.log", "a.ini", "a.pro", "s.png", true, null);
+            BugReporterLauncher.Launch(recorder, "My Game", "It broke", "a b.log", "a.ini", "a.pro", null, true, true, null);
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(dir, "mode0")), 10000));
+            Assert.Equal("My Game|It broke|a b.log|a.ini|a.pro||0|", File.ReadAllText(Path.Combine(dir, "mode0")));
+            Assert.Equal("My Game|It broke|a b.log|a.ini|a.pro|s.png|1|", File.ReadAllText(Path.Combine(dir, "mode1")));
+            Assert.Equal("My Game|It broke|a b.log|a.ini|a.pro||2|", File.ReadAllText(Path.Combine(dir, "mode2")));
         }
     }
 }
