@@ -21,14 +21,15 @@ namespace ValraVel
             var listener = new HttpListener();
             listener.Prefixes.Add(prefix);
             listener.Start();
-            Console.WriteLine("Listening on " + prefix + "bugs2.php");
+            var address = new Uri(prefix + "bugs2.php");
+            Console.WriteLine("Listening on " + address);
 
             var options = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping, WriteIndented = true };
             while (true)
             {
                 var context = listener.GetContext();
                 var request = context.Request;
-                if (request.HttpMethod == "POST" && request.Url.AbsolutePath == new Uri(prefix).AbsolutePath + "bugs2.php")
+                if (request.HttpMethod == "POST" && request.Url.AbsolutePath == address.AbsolutePath)
                 {
                     string body;
                     using (var reader = new StreamReader(request.InputStream, request.ContentEncoding))
@@ -38,10 +39,11 @@ namespace ValraVel
                     foreach (string key in form.AllKeys)
                         report[key] = form[key];
 
-                    int n = 1;
-                    while (File.Exists(Path.Combine(folder, "report-" + n + ".json")))
-                        n++;
-                    var path = Path.Combine(folder, "report-" + n + ".json");
+                    string path;
+                    int n = 0;
+                    do
+                        path = Path.Combine(folder, "report-" + ++n + ".json");
+                    while (File.Exists(path));
                     File.WriteAllText(path, JsonSerializer.Serialize(report, options));
                     Console.WriteLine(path);
                     context.Response.StatusCode = 200;

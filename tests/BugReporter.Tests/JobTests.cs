@@ -58,14 +58,15 @@ namespace ValraVel
         [Fact]
         public void BugReportSendsAllSevenFields()
         {
-            File.WriteAllBytes(Path.Combine(dir, "shot.png"), new byte[] { 137, 80, 78, 71, 0, 255 });
+            var screenshot = new byte[] { 137, 80, 78, 71, 0, 255 };
+            File.WriteAllBytes(Path.Combine(dir, "shot.png"), screenshot);
             var output = Run(Exe("BugReporter") + " MyGame 'Game crashed' game.log game.ini game.pro shot.png 1", "my notes\ryou@example.org\rx");
             Assert.Contains("Sending bug report.", output);
             Assert.Contains("Thanks! Sending complete.", output);
             Assert.Equal(new Dictionary<string, string> {
                 ["program"] = "MyGame", ["description"] = "Game crashed - you@example.org", ["notes"] = "my notes",
                 ["log"] = "line one<br />line two<br />", ["ini"] = "[video]<br />width=800<br />", ["pro"] = "name=Player<br />",
-                ["img"] = Convert.ToBase64String(new byte[] { 137, 80, 78, 71, 0, 255 }) }, Report());
+                ["img"] = Convert.ToBase64String(screenshot) }, Report());
         }
 
         [Fact]
