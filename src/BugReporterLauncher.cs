@@ -12,23 +12,11 @@ namespace ValraVel
         public static void Launch(string exePath, string program, string description, string logPath, string iniPath, string proPath, string imagePath, bool waitForExit, bool showErrorNonCrashedText, System.Action<string> logger)
         {
             imagePath = imagePath ?? "";
-            program = "\"" + program + "\"";
-            description = "\"" + description + "\"";
-            logPath = "\"" + logPath + "\"";
-            iniPath = "\"" + iniPath + "\"";
-            proPath = "\"" + proPath + "\"";
-            imagePath = "\"" + imagePath + "\"";
 
-            Process bugReporterProcess = new Process();
+            using Process bugReporterProcess = new Process();
             bugReporterProcess.StartInfo = new ProcessStartInfo(
                 exePath,
-                program
-                + " " + description
-                + " " + logPath
-                + " " + iniPath
-                + " " + proPath
-                + " " + imagePath
-                + " " + (waitForExit ? (showErrorNonCrashedText ? "2" : "1") : "0")
+                new string[] { program, description, logPath, iniPath, proPath, imagePath, waitForExit ? (showErrorNonCrashedText ? "2" : "1") : "0" }
             );
           
             if (!waitForExit) {

@@ -117,11 +117,11 @@ namespace ValraVel
             File.WriteAllText(recorder, "#!/bin/sh\ncd \"$(dirname \"$0\")\"\nprintf '%s|' \"$@\" > mode$7.tmp && mv mode$7.tmp mode$7\n");
             File.SetUnixFileMode(recorder, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             BugReporterLauncher.Launch(recorder, "My Game", "It broke", "a b.log", "a.ini", "a.pro", null, false, null);
-            BugReporterLauncher.Launch(recorder, "My Game", "It broke", "a b.log", "a.ini", "a.pro", "s.png", true, null);
+            BugReporterLauncher.Launch(recorder, "My Game", "It said \"no\"", "a b.log", "a.ini", "saves\\", "s.png", true, null);
             BugReporterLauncher.Launch(recorder, "My Game", "It broke", "a b.log", "a.ini", "a.pro", null, true, true, null);
             Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(dir, "mode0")), 10000));
             Assert.Equal("My Game|It broke|a b.log|a.ini|a.pro||0|", File.ReadAllText(Path.Combine(dir, "mode0")));
-            Assert.Equal("My Game|It broke|a b.log|a.ini|a.pro|s.png|1|", File.ReadAllText(Path.Combine(dir, "mode1")));
+            Assert.Equal("My Game|It said \"no\"|a b.log|a.ini|saves\\|s.png|1|", File.ReadAllText(Path.Combine(dir, "mode1")));
             Assert.Equal("My Game|It broke|a b.log|a.ini|a.pro||2|", File.ReadAllText(Path.Combine(dir, "mode2")));
         }
     }
